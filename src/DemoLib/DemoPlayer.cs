@@ -615,15 +615,14 @@ namespace Demo
 
             switch (originalData.PixelFormat)
             {
-                // Base data is RGB, so each channel is three bytes
+                // Base data is RGB, kept in memory as blue, green, red: three bytes each pixel
                 case PixelFormat.Format24bppRgb:
                     pixelOffset = 3;
                     break;
 
-                // Base data is ARGB, so each channel is three bytes offset by one byte
+                // Base data is ARGB, kept in memory as blue, green, red, alpha: the colour is the first three of four bytes
                 case PixelFormat.Format32bppArgb:
                     pixelOffset = 4;
-                    firstColorOffset = 1;
                     break;
 
                 default:
@@ -646,9 +645,9 @@ namespace Demo
                     int position = y * originalData.Stride + x * pixelOffset;
                     byte* offsetPointer = basePtr + position;
 
-                    byte red = *(offsetPointer + firstColorOffset);
+                    byte blue = *(offsetPointer + firstColorOffset);
                     byte green = *(offsetPointer + firstColorOffset + 1);
-                    byte blue = *(offsetPointer + firstColorOffset + 2);
+                    byte red = *(offsetPointer + firstColorOffset + 2);
 
                     // Convert pixel to grayscale
                     byte gray = (byte)(0.3 * red + 0.59 * green + 0.11 * blue);
