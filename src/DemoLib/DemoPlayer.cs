@@ -627,6 +627,8 @@ namespace Demo
 
                 default:
                     log.Fatal("Pixel format not supported: " + originalData.PixelFormat);
+                    image.UnlockBits(originalData);
+                    grayscaleImage.UnlockBits(grayscaleData);
 
                     if (videoSource != null && videoSource.IsRunning)
                         videoSource.Stop();

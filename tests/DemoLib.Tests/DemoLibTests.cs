@@ -162,7 +162,7 @@ namespace Demo.Tests
         [InlineData(659, 494)]
         public void ShowsBmpSnapshotInGray(int width, int height)
         {
-            lib.Playback.LoadBmpSnapshot(TestFiles.WriteStripedBmp(Path.Combine(directory, "snapshot.bmp"), width, height));
+            lib.Playback.LoadBmpSnapshot(TestFiles.WriteStripedBmp(Path.Combine(directory, "snapshot.bmp"), width, height, PixelFormat.Format24bppRgb));
 
             Assert.Equal(PlaybackState.REVIEW, lib.Playback.CurrentState);
             Bitmap image = Assert.Single(images);
@@ -171,6 +171,20 @@ namespace Demo.Tests
             Assert.InRange(TestFiles.GrayAt(image, 100, 247), 127, 128);
             Assert.InRange(TestFiles.GrayAt(image, 330, 247), 75, 76);
             Assert.Equal(0, TestFiles.GrayAt(image, 560, 247));
+        }
+
+        [Fact]
+        public void UnsupportedBmpLeavesEmptyAndNextSnapshotShows()
+        {
+            lib.Playback.LoadBmpSnapshot(TestFiles.WriteStripedBmp(Path.Combine(directory, "unsupported.bmp"), 659, 494, PixelFormat.Format32bppRgb));
+
+            Assert.Equal(PlaybackState.EMPTY, lib.Playback.CurrentState);
+            Assert.Empty(images);
+
+            string snapshot = TestFiles.WriteStripedBmp(Path.Combine(directory, "snapshot.bmp"), 659, 494, PixelFormat.Format24bppRgb);
+            Assert.Equal("", TestFiles.MessageShownBy(() => lib.Playback.LoadBmpSnapshot(snapshot)));
+            Assert.Equal(PlaybackState.REVIEW, lib.Playback.CurrentState);
+            Assert.Single(images);
         }
 
         [Fact]

@@ -49,11 +49,11 @@ namespace Demo.Tests
         }
 
         /// <summary>
-        /// Writes a 24-bit BMP of three vertical stripes: gray (128, 128, 128), red (255, 0, 0) and black.
+        /// Writes a BMP of three vertical stripes: gray (128, 128, 128), red (255, 0, 0) and black.
         /// </summary>
-        public static string WriteStripedBmp(string path, int width, int height)
+        public static string WriteStripedBmp(string path, int width, int height, PixelFormat format)
         {
-            using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format24bppRgb))
+            using (Bitmap bitmap = new Bitmap(width, height, format))
             {
                 using (Graphics graphics = Graphics.FromImage(bitmap))
                 {
