@@ -207,11 +207,13 @@ namespace AForge.Video.DirectShow
             if (bitCount != 8 && bitCount != 24 && bitCount != 32)
                 throw new InvalidDataException(bitCount + "-bit video frames are not supported.");
 
-            // Palette entries follow the header; any entry the file lacks stays black
-            reader.ReadBytes(headerSize - 36);
+            // Palette entries of 8-bit frames follow the header; any entry the file lacks stays black
             palette = new byte[256 * 4];
-            byte[] entries = reader.ReadBytes(4 * (colorsUsed > 0 && colorsUsed < 256 ? colorsUsed : 256));
-            Buffer.BlockCopy(entries, 0, palette, 0, bitCount == 8 ? entries.Length : 0);
+            if (bitCount == 8)
+            {
+                reader.ReadBytes(headerSize - 36);
+                reader.ReadBytes(4 * (colorsUsed > 0 && colorsUsed < 256 ? colorsUsed : 256)).CopyTo(palette, 0);
+            }
         }
 
         /// <summary>
