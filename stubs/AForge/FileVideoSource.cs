@@ -208,9 +208,9 @@ namespace AForge.Video.DirectShow
                 throw new InvalidDataException(bitCount + "-bit video frames are not supported.");
 
             // Palette entries of 8-bit frames follow the header; any entry the file lacks stays black
-            palette = new byte[256 * 4];
             if (bitCount == 8)
             {
+                palette = new byte[256 * 4];
                 reader.ReadBytes(headerSize - 36);
                 reader.ReadBytes(4 * (colorsUsed > 0 && colorsUsed < 256 ? colorsUsed : 256)).CopyTo(palette, 0);
             }
@@ -233,6 +233,9 @@ namespace AForge.Video.DirectShow
                 BitmapData frameData = frame.LockBits(new Rectangle(0, 0, width, rows), ImageLockMode.WriteOnly, PixelFormat.Format24bppRgb);
                 byte[] row = new byte[width * 3];
 
+                // Each pixel, or its palette entry, starts with blue, green, red
+                byte[] source = bitCount == 8 ? palette : data;
+
                 for (int y = 0; y < rows; y++)
                 {
                     // Rows are stored bottom-up when the height is positive
@@ -240,8 +243,6 @@ namespace AForge.Video.DirectShow
 
                     for (int x = 0; x < width; x++)
                     {
-                        // Each pixel, or its palette entry, starts with blue, green, red
-                        byte[] source = bitCount == 8 ? palette : data;
                         int pixel = bitCount == 8 ? data[rowStart + x] * 4 : rowStart + x * bytesPerPixel;
 
                         row[x * 3] = source[pixel];
