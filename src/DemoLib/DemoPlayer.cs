@@ -455,8 +455,8 @@ namespace Demo
 
                 try
                 {
-                    loadedImage = new Bitmap(path);
-                    loadedImage = ConvertImage(loadedImage);
+                    using (Bitmap fileImage = new Bitmap(path))
+                        loadedImage = ConvertImage(fileImage);
 
                     if (loadedImage != null)
                     {
@@ -576,9 +576,10 @@ namespace Demo
 
         unsafe Bitmap ConvertImage(Bitmap image)
         {
-            // Scale image to standard size
+            // Scale image to standard size, into a bitmap of its own that is disposed once converted
+            Bitmap scaledImage = null;
             if (image.Width != frameSize.Width || image.Height != frameSize.Height)
-                image = new Bitmap(image, frameSize);
+                image = scaledImage = new Bitmap(image, frameSize);
 
             // Avoid conversion for already gray single-channel imges
             if (image.PixelFormat == PixelFormat.Format8bppIndexed)
@@ -629,6 +630,7 @@ namespace Demo
                     log.Fatal("Pixel format not supported: " + originalData.PixelFormat);
                     image.UnlockBits(originalData);
                     grayscaleImage.UnlockBits(grayscaleData);
+                    scaledImage?.Dispose();
 
                     if (videoSource != null && videoSource.IsRunning)
                         videoSource.Stop();
@@ -660,6 +662,7 @@ namespace Demo
             // Unlock bitmap data
             image.UnlockBits(originalData);
             grayscaleImage.UnlockBits(grayscaleData);
+            scaledImage?.Dispose();
 
             // Grayscale image replaces input color image
             return (Bitmap)grayscaleImage.Clone();
