@@ -564,14 +564,14 @@ namespace Demo
             if (nextLoadedFrameIndex != frames.Count && !disposing && !abortLoading)
                 log.Error("Only loaded " + nextLoadedFrameIndex + " frames from avi, expected " + frames.Count + ".");
 
+            // Clear the finished source before signalling, so a load started after the signal keeps its own source
+            videoSource = null;
             doneLoading.Set();
 
             if (reason != ReasonToFinishPlaying.VideoSourceError)
                 log.Info("Loading avi completed.");
             else
                 log.Error("Loading avi aborted due video source to error.");
-
-            videoSource = null;
         }
 
         unsafe Bitmap ConvertImage(Bitmap image)
