@@ -612,7 +612,6 @@ namespace Demo
             BitmapData originalData = image.LockBits(rect, ImageLockMode.ReadOnly, image.PixelFormat);
 
             int pixelOffset = 0;
-            int firstColorOffset = 0;
 
             switch (originalData.PixelFormat)
             {
@@ -649,9 +648,9 @@ namespace Demo
                     int position = y * originalData.Stride + x * pixelOffset;
                     byte* offsetPointer = basePtr + position;
 
-                    byte blue = *(offsetPointer + firstColorOffset);
-                    byte green = *(offsetPointer + firstColorOffset + 1);
-                    byte red = *(offsetPointer + firstColorOffset + 2);
+                    byte blue = *offsetPointer;
+                    byte green = *(offsetPointer + 1);
+                    byte red = *(offsetPointer + 2);
 
                     // Convert pixel to grayscale
                     byte gray = (byte)(0.3 * red + 0.59 * green + 0.11 * blue);
