@@ -37,7 +37,7 @@ namespace Demo
         private int slowmoFrameIntervalMs = 100;
 
         /// <summary> Time that each frame is shown when not in slowmotion mode, in milliseconds </summary> 
-        private int regularframeIntervalMs = 10;
+        private int regularFrameIntervalMs = 10;
 
         /// <summary> Playback state </summary>
         private PlaybackState currentState = PlaybackState.EMPTY;
@@ -109,7 +109,7 @@ namespace Demo
                                 DisplayFrame();
                         }));
 
-                        System.Threading.Thread.Sleep(slowmotion ? slowmoFrameIntervalMs : regularframeIntervalMs);
+                        System.Threading.Thread.Sleep(slowmotion ? slowmoFrameIntervalMs : regularFrameIntervalMs);
                     }
                     else
                         paused.Set();
