@@ -109,7 +109,7 @@ namespace Demo
                                 DisplayFrame();
                         }));
 
-                        System.Threading.Thread.Sleep(slowmotion ? slowmoFrameIntervalMs : regularFrameIntervalMs);
+                        Thread.Sleep(slowmotion ? slowmoFrameIntervalMs : regularFrameIntervalMs);
                     }
                     else
                         paused.Set();
