@@ -531,15 +531,16 @@ namespace Demo
         {
             using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
-                using (BinaryReader headerreader = new BinaryReader(stream))
+                using (BinaryReader headerReader = new BinaryReader(stream))
                 {
-                    byte[] avihChunk = headerreader.ReadBytes(48);
-                    avihChunk = headerreader.ReadBytes(4);
+                    // Skip to the total frame count in the main AVI header
+                    headerReader.ReadBytes(48);
+                    byte[] frameCountBytes = headerReader.ReadBytes(4);
 
-                    if (avihChunk.Length < 4)
+                    if (frameCountBytes.Length < 4)
                         throw new InvalidDataException("AVI header is incomplete.");
 
-                    int frameCount = ((avihChunk[3] << 24) | (avihChunk[2] << 16) | (avihChunk[1] << 8) | avihChunk[0]);
+                    int frameCount = ((frameCountBytes[3] << 24) | (frameCountBytes[2] << 16) | (frameCountBytes[1] << 8) | frameCountBytes[0]);
 
                     // Every frame is stored in its own chunk with an 8 byte chunk header
                     if (frameCount < 0 || frameCount > stream.Length / 8)
