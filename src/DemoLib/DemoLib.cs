@@ -5,7 +5,7 @@ using Tool.Camera;
 namespace Demo
 {
     /// <summary>
-    /// Provides a offline framework implementation of an to image stream for demo purposes.
+    /// Provides an offline implementation of an image stream for demo purposes.
     /// </summary>
     public class DemoLib : IImageLib, IImageProducer
     {

@@ -179,7 +179,7 @@ namespace Demo
         }
 
         /// <summary>
-        /// Displays current frame, or current frame index if current frame has not yet been read from file.
+        /// Displays current frame, once it has been read from file, by raising NewImage.
         /// </summary>
         private void DisplayFrame()
         {
@@ -582,7 +582,7 @@ namespace Demo
             if (image.Width != frameSize.Width || image.Height != frameSize.Height)
                 image = scaledImage = new Bitmap(image, frameSize);
 
-            // Avoid conversion for already gray single-channel imges
+            // Avoid conversion for already gray single-channel images
             if (image.PixelFormat == PixelFormat.Format8bppIndexed)
                 return (Bitmap)image.Clone();
 
